@@ -89,12 +89,13 @@ static DWORD WINAPI ReadThread(LPVOID pParam)
     DWORD dwRead;
     int nSize = m_caps.InputReportByteLength > m_nReadLength + 1 ? m_caps.InputReportByteLength : m_nReadLength + 1;
     HANDLE h = CreateFileW(m_szPath, GENERIC_READ, FILE_SHARE_READ | FILE_SHARE_WRITE, NULL, OPEN_EXISTING, 0, NULL);
-    BYTE *pReport = calloc(nSize, 1);
+    if (h == INVALID_HANDLE_VALUE)
+        return 0;
 
-    while (h != INVALID_HANDLE_VALUE && ReadFile(h, pReport, m_caps.InputReportByteLength, &dwRead, NULL))
+    BYTE *pReport = calloc(nSize, 1);
+    while (ReadFile(h, pReport, m_caps.InputReportByteLength, &dwRead, NULL))
         m_pfnRead(pReport + 1, m_nReadLength);
-    if (h != INVALID_HANDLE_VALUE)
-        CloseHandle(h);
+    CloseHandle(h);
     free(pReport);
     return 0;
 }
