@@ -76,8 +76,12 @@ namespace GladiusII_Fix_Tools
             m_InterruptTransfer_Read_CBfunc = new InterruptTransferDelegate_Read_CBfunc(InterruptTransfer_Read_CBFunc);
 
             // The write below goes to whatever device GetHidHandle opened, so it depends on this
-            // call; the returned success flag is not checked.
-            GetHandle(VID, PID, USAGE, USAGEPAGE);
+            // call; when it fails, the user is told and nothing is written.
+            if (!GetHandle(VID, PID, USAGE, USAGEPAGE))
+            {
+                MessageBox.Show(string.Format("HID device VID 0x{0:X4}, PID 0x{1:X4} could not be opened; nothing was written.", VID, PID));
+                return;
+            }
             
 
             //write
