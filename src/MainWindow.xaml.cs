@@ -60,17 +60,17 @@ namespace GladiusII_Fix_Tools
             m_handle = LoadLibrary("InterruptTransfer.dll");
             // GetProcAddress returns zero if the library failed to load or the export is missing,
             // and GetDelegateForFunctionPointer throws on a zero pointer.
-            IntPtr pAddressOfFunctionToCall0 = GetProcAddress(m_handle, "GetHidHandle");
+            IntPtr pGetHidHandle = GetProcAddress(m_handle, "GetHidHandle");
             m_GetHidHandle = (GetHidHandleDelegate)Marshal.GetDelegateForFunctionPointer(
-                pAddressOfFunctionToCall0, typeof(GetHidHandleDelegate));
+                pGetHidHandle, typeof(GetHidHandleDelegate));
 
-            IntPtr pAddressOfFunctionToCall1 = GetProcAddress(m_handle, "InterruptTransfer_Write");
+            IntPtr pInterruptTransfer_Write = GetProcAddress(m_handle, "InterruptTransfer_Write");
             m_InterruptTransfer_Write = (InterruptTransferDelegate_Write)Marshal.GetDelegateForFunctionPointer(
-                pAddressOfFunctionToCall1, typeof(InterruptTransferDelegate_Write));
+                pInterruptTransfer_Write, typeof(InterruptTransferDelegate_Write));
 
-            IntPtr pAddressOfFunctionToCall3 = GetProcAddress(m_handle, "SetInterruptTransferReadEvent");
+            IntPtr pSetInterruptTransferReadEvent = GetProcAddress(m_handle, "SetInterruptTransferReadEvent");
             m_SetInterruptTransferReadEvent = (SetInterruptTransferReadEventDelegate)Marshal.GetDelegateForFunctionPointer(
-                pAddressOfFunctionToCall3, typeof(SetInterruptTransferReadEventDelegate));
+                pSetInterruptTransferReadEvent, typeof(SetInterruptTransferReadEventDelegate));
 
             //cb func
             m_InterruptTransfer_Read_CBfunc = new InterruptTransferDelegate_Read_CBfunc(InterruptTransfer_Read_CBFunc);
