@@ -95,8 +95,7 @@ namespace GladiusII_Fix_Tools
         //hid device handle
         public bool GetHandle(int iVid, int iPid, int iUsage, int iUsagePage)
         {
-            bool bReturn = m_GetHidHandle(iVid, iPid, iUsage, iUsagePage);
-            return bReturn;
+            return m_GetHidHandle(iVid, iPid, iUsage, iUsagePage);
         }
 
         //read
